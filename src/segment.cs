@@ -133,7 +133,7 @@ namespace Dallatix
                 {
                     // Keeps only the low BitsPerWord bits. Example: 12 bits with Value 0xABCD
                     // stores 0xBCD.
-                    Blocks[i].Data[(int)(Address - Blocks[i].StartAddress)] = Value & ~(UInt32.MaxValue << BitsPerWord);
+                    Blocks[i].Data[(int)(Address - Blocks[i].StartAddress)] = Value & (UInt32.MaxValue >> (32 - BitsPerWord));
                     return;
                 }
                 // Address is one past this block's end, so stop with i pointing at it so the value
@@ -163,7 +163,7 @@ namespace Dallatix
             }
 
             // add the value
-            Blocks[i].Data.Add(Value & ~(UInt32.MaxValue << BitsPerWord));
+            Blocks[i].Data.Add(Value & (UInt32.MaxValue >> (32 - BitsPerWord)));
 
             // check for adjacent block
             if ((i < Blocks.Count - 1) && (Blocks[i + 1].StartAddress == Address + 1))
@@ -217,7 +217,7 @@ namespace Dallatix
             }
 
             // add the value
-            Blocks[i].Data.Add(Value & ~(UInt32.MaxValue << BitsPerWord));
+            Blocks[i].Data.Add(Value & (UInt32.MaxValue >> (32 - BitsPerWord)));
 
             // check for adjacent block
             if ((i < Blocks.Count - 1) && (Blocks[i + 1].StartAddress == Address + 1))
@@ -638,7 +638,7 @@ namespace Dallatix
 
         /// <summary>
         /// Reads Intel HEX records into this segment. Byte addresses in the file are divided by
-        /// BytesPerWord to get word addresses, so a record must start on a word boundary and hold
+        /// BytesPerWord to get word addresses, so a data record must start on a word boundary and hold
         /// whole words.
         /// </summary>
         public void LoadIntelHex(string FileName, ByteOrder bo)
@@ -690,12 +690,14 @@ namespace Dallatix
                     throw new ApplicationException("invalid checksum");
                 }
 
+                byte RecordType = Data[3];
+
                 // Keeps the upper 16 bits set by the last type 4 record and replaces the lower 16
                 // with this record's address field.
                 HighAddress &= 0xffff0000;
 
                 HighAddress |= ScanValueBigEndian(Data, 1, 2);
-                if (HighAddress % BytesPerWord != 0)
+                if ((RecordType == 0) && (HighAddress % BytesPerWord != 0))
                 {
                     throw new ApplicationException("odd address");
                 }
@@ -704,13 +706,11 @@ namespace Dallatix
                 // Subtracts the five fixed bytes. The data length comes from the line length, not
                 // from the record's own count byte.
                 int Count = Data.Length - 5;
-                if (Count % BytesPerWord != 0)
+                if ((RecordType == 0) && (Count % BytesPerWord != 0))
                 {
                     throw new ApplicationException("odd number of data bytes");
                 }
                 int CountWords = Count / BytesPerWord;
-
-                byte RecordType = Data[3];
 
                 if (RecordType == 0) // data record
                 {
