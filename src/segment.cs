@@ -690,30 +690,30 @@ namespace Dallatix
                     throw new ApplicationException("invalid checksum");
                 }
 
-                byte RecordType = Data[3];
-
                 // Keeps the upper 16 bits set by the last type 4 record and replaces the lower 16
                 // with this record's address field.
                 HighAddress &= 0xffff0000;
 
                 HighAddress |= ScanValueBigEndian(Data, 1, 2);
-                if ((RecordType == 0) && (HighAddress % BytesPerWord != 0))
-                {
-                    throw new ApplicationException("odd address");
-                }
                 UInt32 Address = HighAddress / (UInt32)BytesPerWord;
 
                 // Subtracts the five fixed bytes. The data length comes from the line length, not
                 // from the record's own count byte.
                 int Count = Data.Length - 5;
-                if ((RecordType == 0) && (Count % BytesPerWord != 0))
-                {
-                    throw new ApplicationException("odd number of data bytes");
-                }
                 int CountWords = Count / BytesPerWord;
+
+                byte RecordType = Data[3];
 
                 if (RecordType == 0) // data record
                 {
+                    if (HighAddress % BytesPerWord != 0)
+                    {
+                        throw new ApplicationException("odd address");
+                    }
+                    if (Count % BytesPerWord != 0)
+                    {
+                        throw new ApplicationException("odd number of data bytes");
+                    }
                     int DataPos = 4;
                     for (int i = 0; i < CountWords; i++)
                     {
