@@ -646,7 +646,7 @@ namespace Dallatix
             int BytesPerWord = (BitsPerWord + 7) / 8;
             UInt32 HighAddress = 0; // upper 16 bits produced by type 4 (extended linear address record)
 
-            StreamReader sr = new StreamReader(FileName);
+            using StreamReader sr = new StreamReader(FileName);
             int LineNum = 0;
             while (true)
             {
@@ -796,7 +796,7 @@ namespace Dallatix
         {
             int BytesPerWord = (BitsPerWord + 7) / 8;
 
-            StreamReader sr = new StreamReader(FileName);
+            using StreamReader sr = new StreamReader(FileName);
             int LineNum = 0;
 
             string Line = sr.ReadLine();
@@ -1118,7 +1118,7 @@ namespace Dallatix
 
         /// <summary>
         /// The written count includes the fileinfo segment appended after the hash, which is what
-        /// Load expects.
+        /// Load expects. A fileinfo segment that Load added is left out, as the new one replaces it.
         /// </summary>
         public void Save(string FileName, int WriteVersion)
         {
@@ -1131,11 +1131,14 @@ namespace Dallatix
                 bw.Write16(0xaffe);
 
                 bw.Write16((UInt32)WriteVersion);
-                bw.Write32((UInt32)(Segments.Count + 1));
+                bw.Write32((UInt32)(Segments.Count - Segments.FindIndexes("fileinfo").Count + 1));
 
                 foreach (Segment CurrentSegment in Segments)
                 {
-                    CurrentSegment.Save(bw);
+                    if (CurrentSegment.Name != "fileinfo")
+                    {
+                        CurrentSegment.Save(bw);
+                    }
                 }
 
                 // The hash is taken before fileinfo is written, so it covers the header and all

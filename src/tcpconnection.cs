@@ -3,6 +3,7 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 
 namespace Dallatix
@@ -129,9 +130,8 @@ namespace Dallatix
 
         /// <summary>
         /// Reads bytes until the NewLine sequence arrives and returns the text without it. A
-        /// mismatch resets the match and keeps only the current byte, so the partially matched
-        /// bytes are dropped. A NewLine that is null fails, and an empty one returns an empty line
-        /// at once.
+        /// mismatch keeps the partially matched bytes in the line. A NewLine that is null fails,
+        /// and an empty one returns an empty line at once.
         /// </summary>
         public override string ReadLine()
         {
@@ -149,8 +149,16 @@ namespace Dallatix
                 }
                 else
                 {
-                    IndexRecognized = 0;
+                    // Moves the partially matched bytes and this byte into the line, then takes
+                    // back the longest tail of them that starts the NewLine sequence again.
+                    Line.AddRange(TargetString.Take(IndexRecognized));
                     Line.Add(Byte);
+                    while ((IndexRecognized > 0) &&
+                        !Line.Skip(Line.Count - IndexRecognized).SequenceEqual(TargetString.Take(IndexRecognized)))
+                    {
+                        IndexRecognized--;
+                    }
+                    Line.RemoveRange(Line.Count - IndexRecognized, IndexRecognized);
                 }
             }
 

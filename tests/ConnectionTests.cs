@@ -30,11 +30,13 @@ namespace Dallatix.Tests
                 Assert.False(Server.TestByte());
 
                 Client.WriteLine("hello\rworld");
+                Client.WriteLine("a\r");
                 Client.WriteByte(0x42);
                 Client.WriteBytes(new byte[] { 1, 2, 3 });
                 Assert.True(SpinWait.SpinUntil(Server.TestByte, 5000));
-                // A half-matched newline is dropped from the line.
-                Assert.Equal("helloworld", Server.ReadLine());
+                // A half-matched newline stays in the line, and a repeated first byte starts the match again.
+                Assert.Equal("hello\rworld", Server.ReadLine());
+                Assert.Equal("a\r", Server.ReadLine());
                 Assert.Equal(0x42, Server.ReadByte());
                 byte[] Bytes = new byte[3];
                 Server.ReadBytes(Bytes);

@@ -108,6 +108,12 @@ namespace Dallatix.Tests
             Assert.Equal(0xFFFu, Code.GetValue(0x180));
             Assert.Equal(0xFFFFFFFFu, Img.Segments["empty"].EndAddress);
             Assert.Equal(Img.HashValue, Img.Segments["fileinfo"].GetBytes(0, 16));
+
+            // A loaded image saves again with one new fileinfo in place of the old one.
+            string Again = Path.Combine(Folder, "again.bin");
+            Img.Save(Again, Version);
+            Img.Load(Again);
+            Assert.Equal(new[] { "empty", "code", "fileinfo" }, Img.Segments.ConvertAll(s => s.Name));
         }
 
         [Theory]
