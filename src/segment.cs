@@ -55,7 +55,7 @@ namespace Dallatix
             // throw.
             if ((BitsPerWord < 1) || (BitsPerWord > 32))
             {
-                throw new MemoryException(String.Format("word size must be between 1 and 32 bits"));
+                throw new MemoryException("word size must be between 1 and 32 bits");
             }
             
             PreInit();
@@ -583,11 +583,11 @@ namespace Dallatix
                 char c = Line[Pos];
                 if ((c >= '0') && (c <= '9'))
                 {
-                    Result += (byte)((byte)c - (byte)'0');
+                    Result += (byte)(c - '0');
                 }
                 else if ((c >= 'A') && (c <= 'F'))
                 {
-                    Result += (byte)((byte)c - (byte)'A' + (byte)10);
+                    Result += (byte)(c - 'A' + 10);
                 }
                 else
                 {
@@ -764,7 +764,7 @@ namespace Dallatix
                 throw new ApplicationException("invalid data");
             }
 
-            Type = Line[1] - (byte)'0';
+            Type = Line[1] - '0';
             int Len = ScanHex(Line, 2, 2);
             if (Line.Length < 4 + 2 * Len)
             {
@@ -1094,7 +1094,7 @@ namespace Dallatix
                     {
                         throw new ApplicationException("file info has unexpected format");
                     }
-                    for (UInt32 i = 0; i < 16; i++)
+                    for (UInt32 i = 0; i < HashLength; i++)
                     {
                         if (FileInfo.GetValue(i) != HashValue[i])
                         {
