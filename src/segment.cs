@@ -971,12 +971,12 @@ namespace Dallatix
         private class FileStreamMD5: FileStream
         {
             System.Security.Cryptography.MD5 MD5Calc;
-            byte[] Array;
+            byte[] SingleByte;
 
             public FileStreamMD5(string Path, FileMode Mode): base(Path, Mode)
             {
                 MD5Calc = System.Security.Cryptography.MD5.Create();
-                Array = new byte[1];
+                SingleByte = new byte[1];
             }
 
             public override int Read(byte[] Array, int Offset, int Count)
@@ -997,10 +997,10 @@ namespace Dallatix
                 {
                     return Result;
                 }
-                Array[0] = (byte)Result;
+                SingleByte[0] = (byte)Result;
                 if (MD5Calc != null)
                 {
-                    MD5Calc.TransformBlock(Array, 0, 1, null, 0);
+                    MD5Calc.TransformBlock(SingleByte, 0, 1, null, 0);
                 }
                 return Result;
             }
@@ -1016,10 +1016,10 @@ namespace Dallatix
 
             public override void WriteByte(byte Value)
             {
-                Array[0] = Value;
+                SingleByte[0] = Value;
                 if (MD5Calc != null)
                 {
-                    MD5Calc.TransformBlock(Array, 0, 1, null, 0);
+                    MD5Calc.TransformBlock(SingleByte, 0, 1, null, 0);
                 }
                 base.WriteByte(Value);
             }
@@ -1029,8 +1029,8 @@ namespace Dallatix
             /// </summary>
             public byte[] GetHashValue()
             {
-                Array[0] = 0;
-                MD5Calc.TransformFinalBlock(Array, 0, 0);
+                SingleByte[0] = 0;
+                MD5Calc.TransformFinalBlock(SingleByte, 0, 0);
                 byte[] Result = MD5Calc.Hash;
                 MD5Calc = null; // close
                 return Result;
