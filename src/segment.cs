@@ -746,7 +746,7 @@ namespace Dallatix
                     }
                     // The start address is parsed only to validate the record, and it is
                     // discarded.
-                    UInt32 StartAddress = ScanValueBigEndian(Data, 4, 4);
+                    ScanValueBigEndian(Data, 4, 4);
                     // ignore
                 }
             }
